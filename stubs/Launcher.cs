@@ -1,8 +1,4 @@
-// Runs the program here with the stand-ins: the stand-in controllers in place of HidSharp's device list and the
-// stand-in upload server at this launcher's UploadUrl (the program reads the launcher's configuration file).
-//   HotasStandIns.exe             stand-in controllers, upload server and the program
-//   HotasStandIns.exe no-server   stand-in controllers and the program, no upload server
-//   HotasStandIns.exe server      the upload server alone, until stopped (Ctrl+C)
+// Runs the program with the stand-in controllers and upload server ("no-server": without it; "server": it alone).
 using System;
 using System.Configuration;
 using System.IO;

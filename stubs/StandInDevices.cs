@@ -1,7 +1,4 @@
-// Stand-in HID controllers: this machine has no HID device. Built on HidSharp's own abstract types and put in
-// place of DeviceList.Local, so that HidScanner and ControlListener run unchanged against them. Each device is
-// described by a file in devices/; an opened device returns, as input reports, the lines of hex appended to its
-// input file after it was opened.
+// Stand-in HID controllers (this machine has none), on HidSharp's own types, in place of DeviceList.Local.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -137,8 +134,8 @@ namespace HotasProfiler.StandIns
             base.Dispose(disposing);
         }
 
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
-        public override void GetFeature(byte[] buffer, int offset, int count) => throw new NotSupportedException();
-        public override void SetFeature(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count) { }
+        public override void GetFeature(byte[] buffer, int offset, int count) { }
+        public override void SetFeature(byte[] buffer, int offset, int count) { }
     }
 }

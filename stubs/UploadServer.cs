@@ -1,5 +1,4 @@
-// Stand-in for the profile upload server, which can't be had here: an HttpListener on 127.0.0.1 that stores each
-// profile in a file of its own (a beta email in a separate file) and answers with its contribution id.
+// Stand-in for the upload server: stores each profile in a file of its own, a beta email in another.
 using System;
 using System.IO;
 using System.Linq;
@@ -47,7 +46,7 @@ namespace HotasProfiler.StandIns
             {
                 JObject body;
                 using (var reader = new StreamReader(request.InputStream, Encoding.UTF8)) body = JObject.Parse(reader.ReadToEnd());
-                if (request.HttpMethod != "POST" || !(body["profile"] is JObject profile)) return (400, "{\"error\":\"a JSON body with a profile is expected\"}");
+                if (request.HttpMethod != "POST" || !(body["profile"] is JObject profile)) return (400, "{}");
                 // The same client id always gets the same contribution id, so a retry makes no duplicate.
                 var clientId = (string)body["client_id"] ?? Guid.NewGuid().ToString();
                 using (var sha = SHA256.Create())
@@ -60,7 +59,7 @@ namespace HotasProfiler.StandIns
             }
             catch (Exception e) when (e is Newtonsoft.Json.JsonException || e is ArgumentException || e is InvalidCastException)
             {
-                return (400, "{\"error\":\"the body is not valid JSON\"}");
+                return (400, "{}");
             }
         }
 
