@@ -73,10 +73,10 @@ namespace HotasProfiler
                 var report = reports.FirstOrDefault(r => n > 0 && r.ReportID == buffer[0]); // report ID first, 0 without IDs
                 if (report == null) continue;
                 var seen = new Dictionary<(HidSharp.Reports.DataItem, int), int?>();
-                var pressed = new HashSet<uint>(); // usages held by array items
+                var pressed = new HashSet<uint>(); // usages held by array items: each value indexes the usages from the logical minimum
                 report.Read(buffer, 0, v =>
                 {
-                    if (v.DataItem.IsArray) pressed.UnionWith(v.IsNull ? Enumerable.Empty<uint>() : v.Usages);
+                    if (v.DataItem.IsArray) pressed.UnionWith(v.DataItem.Usages.GetValuesFromIndex(v.DataIndex - v.DataItem.LogicalMinimum));
                     else seen[(v.DataItem, v.DataIndex)] = v.IsNull ? (int?)null : v.GetLogicalValue();
                 });
                 lock (gate)

@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
 using HotasProfiler.StandIns;
 using Xunit;
@@ -26,14 +28,25 @@ namespace HotasProfiler.Tests
         }
 
         [Fact]
-        public void LeavesOutAnUnreadableDeviceAndListsArrayButtons()
+        public void LeavesOutAnUnreadableDeviceAndReadsArrayButtons()
         {
             var unreadable = new StandInDevice("Broken", 1, 2, null, false, "broken.input");
-            // A game pad whose two buttons come as an array of one index.
-            var pad = new StandInDevice("Pad", 1, 3, StandInDeviceList.Hex("05 01 09 05 A1 01 05 09 19 01 29 02 15 01 25 02 75 08 95 01 81 00 C0"), false, "pad.input");
+            // A game pad whose two buttons come as an array of one index, 1 for the first.
+            var input = Path.GetTempFileName();
+            var pad = new StandInDevice("Pad", 1, 3, StandInDeviceList.Hex("05 01 09 05 A1 01 05 09 19 01 29 02 15 01 25 02 75 08 95 01 81 00 C0"), false, input);
             new StandInDeviceList(new[] { unreadable, pad }).Install();
             var found = HidScanner.Scan().Single();
             Assert.Equal(new[] { "Button 1", "Button 2" }, found.Controls.Select(c => c.Friendly));
+
+            var detected = new BlockingCollection<InputControl>();
+            var listener = new ControlListener();
+            listener.Detected += (_, c) => detected.Add(c);
+            listener.Start(new[] { found });
+            listener.Resume();
+            File.AppendAllText(input, "00 02\n");
+            Assert.True(detected.TryTake(out var button, 2000));
+            Assert.Equal("Button 2", button.Friendly);
+            listener.Dispose();
         }
     }
 }
