@@ -607,12 +607,13 @@ namespace HotasProfiler
                 }
                 rStatus.Text = $"Profile received. Contribution ID: {r.ContributionId}. Save this ID for reference." +
                                (copyPath != null ? $"\n\nA copy of exactly what was sent is saved here so you can inspect it:\n{copyPath}" : "");
-                btnSubmit.Enabled = false;
+                if (btnSubmit != null) btnSubmit.Enabled = false;
             }
             else
             {
                 rStatus.Text = "Upload didn't complete. Your profile is still here — Retry, or save the file." +
                                (copyPath != null ? $"\n\nA copy is saved here: {copyPath}" : "");
+                if (btnSubmit == null) return;
                 btnSubmit.Text = "Retry";
                 btnSubmit.Enabled = true;
             }

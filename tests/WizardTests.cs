@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using HotasProfiler.StandIns;
 using Newtonsoft.Json.Linq;
@@ -35,7 +37,7 @@ namespace HotasProfiler.Tests
             Assert.False(Ui.Find<Button>(f, "Next").Enabled);
 
             Ui.Devices("Stick", "Throttle", "Pedals", "Keyboard");
-            f.GetType().GetMethod("WndProc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            f.GetType().GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(f, new object[] { Message.Create(f.Handle, 0x0219, IntPtr.Zero, IntPtr.Zero) }); // WM_DEVICECHANGE
             Assert.True(Ui.Pump(() => Ui.Find<ListView>(f)?.Items.Count == 3));
             var list = Ui.Find<ListView>(f);
@@ -123,7 +125,7 @@ namespace HotasProfiler.Tests
             Ui.WithDialog(() => Ui.Click(f, "Save file instead"), d => Save(d, "/" + new string('x', 300)),
                 error =>
                 {
-                    message = (string)error.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(error);
+                    message = (string)error.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(error);
                     error.Close();
                 });
             Assert.StartsWith("Couldn't save the file: ", message);
@@ -154,6 +156,14 @@ namespace HotasProfiler.Tests
             Ui.Devices("Stick");
             var f = Ui.Open();
             Ui.Click(f, "Next");
+            Ui.Click(f, "Quick share");
+            var hold = new TcpListener(IPAddress.Loopback, port);
+            hold.Start();
+            var sending = (Task)typeof(MainForm).GetMethod("DoSubmit", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
+            Ui.Click(f, "Back"); // while the upload waits
+            hold.Stop();
+            Assert.True(Ui.Pump(() => sending.IsCompleted, 30000));
+            Assert.Null(sending.Exception);
             Ui.Click(f, "Quick share");
             var submit = Ui.Find<Button>(f, "Submit profile");
             Assert.False(submit.Enabled);
