@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Drawing;
 using System.Windows.Forms;
+using Newtonsoft.Json.Linq;
 
 namespace HotasProfiler
 {
@@ -538,7 +539,7 @@ namespace HotasProfiler
             if (!submitted) rStatus.Text = "";
         }
 
-        JObj CurrentProfile() => ProfileBuilder.Build(devices.Where(d => d.Selected), mode);
+        JObject CurrentProfile() => ProfileBuilder.Build(devices.Where(d => d.Selected), mode);
 
         void ShowPreview()
         {

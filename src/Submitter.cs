@@ -12,9 +12,9 @@ namespace HotasProfiler
     {
         static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
 
-        public static async Task<(bool Ok, string ContributionId)> SubmitAsync(JObj profile, bool applyForBeta, string email, string clientId)
+        public static async Task<(bool Ok, string ContributionId)> SubmitAsync(JObject profile, bool applyForBeta, string email, string clientId)
         {
-            var body = new JObj { ["client_id"] = clientId, ["profile"] = profile };
+            var body = new JObject { ["client_id"] = clientId, ["profile"] = profile };
             if (applyForBeta) { body["beta"] = true; body["email"] = email; } // beside the profile, never inside it
             try
             {

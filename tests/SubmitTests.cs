@@ -27,7 +27,7 @@ namespace HotasProfiler.Tests
                 c.Response.Close();
                 return sent;
             });
-            var r = await Submitter.SubmitAsync(new JObj { ["mode"] = "quick" }, beta, beta ? "a@b.org" : null, "client-1");
+            var r = await Submitter.SubmitAsync(new JObject { ["mode"] = "quick" }, beta, beta ? "a@b.org" : null, "client-1");
             var body = await served;
             server.Close();
             return (r.Ok, r.ContributionId, body);
