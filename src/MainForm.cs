@@ -257,7 +257,7 @@ namespace HotasProfiler
 
         Button BigChoice(string title, string sub)
         {
-            var b = new Button
+            return new Button
             {
                 Text = title + "\n" + sub,
                 TextAlign = ContentAlignment.MiddleLeft,
@@ -268,7 +268,6 @@ namespace HotasProfiler
                 FlatStyle = FlatStyle.System,
                 Font = Body,
             };
-            return b;
         }
 
         // ---------------------------------------------------------------
@@ -524,8 +523,7 @@ namespace HotasProfiler
 
         bool ValidEmail()
         {
-            var t = tbEmail.Text.Trim();
-            return System.Text.RegularExpressions.Regex.IsMatch(t, @"^[^@\s]+@[^@\s]+\.[^@\s]+$");
+            return System.Text.RegularExpressions.Regex.IsMatch(tbEmail.Text.Trim(), @"^[^@\s]+@[^@\s]+\.[^@\s]+$");
         }
 
         void UpdateSubmit()
